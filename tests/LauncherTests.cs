@@ -15,12 +15,6 @@ namespace Launcher.Tests
         // The runner: /bin/sh printing the profiler variables it sees, one per line.
         const string PrintEnv = "--command-args=-c \"env | grep -E '^(COR|CORECLR|JUSTMOCK)_' | sort; echo PPID=$PPID\"";
 
-        static readonly string[] InheritedProfilerVars =
-        {
-            "COR_ENABLE_PROFILING", "COR_PROFILER", "COR_PROFILER_PATH", "COR_PROFILER_PATH_32", "COR_PROFILER_PATH_64",
-            "CORECLR_ENABLE_PROFILING", "CORECLR_PROFILER", "CORECLR_PROFILER_PATH", "CORECLR_PROFILER_PATH_32", "CORECLR_PROFILER_PATH_64",
-        };
-
         /// <summary>
         /// Runs the launcher as a user does, through its Main, with no profiler variables inherited
         /// but those in env.
@@ -35,7 +29,7 @@ namespace Launcher.Tests
             };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, ProgramName + ".dll"));
             foreach (var arg in args) info.ArgumentList.Add(arg);
-            foreach (var name in InheritedProfilerVars) info.Environment.Remove(name);
+            foreach (var name in info.Environment.Keys.Where(name => name.StartsWith("COR_") || name.StartsWith("CORECLR_")).ToList()) info.Environment.Remove(name);
             foreach (var pair in env ?? new Dictionary<string, string>()) info.Environment[pair.Key] = pair.Value;
 
             using var process = Process.Start(info);
@@ -51,8 +45,7 @@ namespace Launcher.Tests
             output.Split('\n')
                 .Select(line => line.TrimEnd('\r').Split('=', 2))
                 .Where(parts => parts.Length == 2)
-                .GroupBy(parts => parts[0])
-                .ToDictionary(group => group.Key, group => group.Last()[1]);
+                .ToDictionary(parts => parts[0], parts => parts[1]);
 
         [Fact]
         public void RunAdvancedStartsRunnerWithProfilerEnvironmentAndReturnsItsExitCode()
@@ -70,31 +63,26 @@ namespace Launcher.Tests
             Assert.Equal(vars["PPID"], vars["JUSTMOCK_INSTANCE"]);
         }
 
-        [Fact]
-        public void ArchProfilerPathsAreSetForBothRuntimes()
-        {
-            var vars = Vars(Run("runadvanced", "--no-logo", "--profiler-path-64", "/p64", "--profiler-path-32", "/p32", "-c", "/bin/sh", PrintEnv).Out);
-
-            Assert.Equal("/p64", vars["COR_PROFILER_PATH_64"]);
-            Assert.Equal("/p64", vars["CORECLR_PROFILER_PATH_64"]);
-            Assert.Equal("/p32", vars["COR_PROFILER_PATH_32"]);
-            Assert.Equal("/p32", vars["CORECLR_PROFILER_PATH_32"]);
-        }
-
         [Theory]
-        [InlineData(null, true)]
-        [InlineData("--profiler-path-64", false)]
-        [InlineData("--profiler-path-32", false)]
-        public void GenericProfilerPathIsWrittenOnlyWithoutArchPath(string archOption, bool generic)
+        [InlineData(null, null)]
+        [InlineData("--profiler-path-64", "_64")]
+        [InlineData("--profiler-path-32", "_32")]
+        public void ArchProfilerPathIsSetAndGenericOnlyWithoutOne(string archOption, string archSuffix)
         {
             var args = new List<string> { "runadvanced", "--no-logo", "-p", "/generic", "-c", "/bin/sh", PrintEnv };
             if (archOption != null) args.AddRange(new[] { archOption, "/arch" });
 
             var vars = Vars(Run(args.ToArray()).Out);
 
-            Assert.Equal(generic, vars.ContainsKey("COR_PROFILER_PATH"));
-            Assert.Equal(generic, vars.ContainsKey("CORECLR_PROFILER_PATH"));
-            if (generic) Assert.Equal("/generic", vars["CORECLR_PROFILER_PATH"]);
+            foreach (var runtime in new[] { "COR_", "CORECLR_" })
+            {
+                if (archOption == null) Assert.Equal("/generic", vars[runtime + "PROFILER_PATH"]);
+                else
+                {
+                    Assert.Equal("/arch", vars[runtime + "PROFILER_PATH" + archSuffix]);
+                    Assert.False(vars.ContainsKey(runtime + "PROFILER_PATH"));
+                }
+            }
         }
 
         [Fact]
