@@ -13,7 +13,7 @@ namespace Launcher.Tests
         const string ProgramName = "Telerik.JustMock.Console";
 
         // The runner: /bin/sh printing the profiler variables it sees, one per line.
-        const string PrintEnv = "--command-args=-c \"env | grep -E '^(COR|CORECLR|JUSTMOCK)_' | sort; echo PPID=$PPID\"";
+        const string PrintEnv = "--command-args=-c \"env | grep -E '^(COR|CORECLR|JUSTMOCK)_' | sort\"";
 
         /// <summary>
         /// Runs the launcher as a user does, through its Main, with no profiler variables inherited
