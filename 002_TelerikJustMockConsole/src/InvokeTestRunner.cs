@@ -11,7 +11,7 @@ namespace Telerik.JustMock.Console
     {
         internal static int ExecuteTestRunner(ProcessStartInfo pInfo)
         {
-            var process = new Process { StartInfo = pInfo };
+            using var process = new Process { StartInfo = pInfo };
 
             // e.Data is null when a stream closes, so one empty line may be written at the end.
             process.OutputDataReceived += (sender, e) => System.Console.Out.WriteLine(e.Data);
