@@ -6,6 +6,7 @@ namespace Telerik.JustMock.Console
     /// <summary>
     /// Starts the runner with the prepared start info, echoes its stdout and stderr line by line,
     /// and returns its exit code, or 202/203 when it cannot be started.
+    /// The Process, with its handle and pipes, is disposed on every path.
     /// </summary>
     static class InvokeTestRunner
     {
