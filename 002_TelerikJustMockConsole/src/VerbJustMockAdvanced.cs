@@ -129,7 +129,8 @@ namespace Telerik.JustMock.Console
             }
 
             // Gives the profiler this launcher's process id.
-            info.EnvironmentVariables["JUSTMOCK_INSTANCE"] = Process.GetCurrentProcess().Id.ToString();
+            using var currentProcess = Process.GetCurrentProcess();
+            info.EnvironmentVariables["JUSTMOCK_INSTANCE"] = currentProcess.Id.ToString();
 
             info.FileName = opt.CommandPath;
             info.Arguments = opt.CommandArgs;
