@@ -129,8 +129,7 @@ namespace Telerik.JustMock.Console
             }
 
             // Gives the profiler this launcher's process id.
-            using var currentProcess = Process.GetCurrentProcess();
-            info.EnvironmentVariables["JUSTMOCK_INSTANCE"] = currentProcess.Id.ToString();
+            info.EnvironmentVariables["JUSTMOCK_INSTANCE"] = Environment.ProcessId.ToString();
 
             info.FileName = opt.CommandPath;
             info.Arguments = opt.CommandArgs;
