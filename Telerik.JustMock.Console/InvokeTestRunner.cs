@@ -20,8 +20,7 @@ namespace Telerik.JustMock.Console
 
             try
             {
-                var res = process.Start();
-                if (res)
+                if (process.Start())
                 {
                     // Async reading must begin only after Start; it keeps full redirected pipes
                     // from blocking the child.

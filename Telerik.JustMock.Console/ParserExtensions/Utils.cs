@@ -20,7 +20,7 @@ namespace Telerik.JustMock.Console.ParserExtensions
 
         internal static string[] GetDefinedVerbNames() =>
             GetDefinedVerbTypes()
-                        .Select(type => (type.GetCustomAttribute(typeof(VerbAttribute)) as VerbAttribute).Name)
+                        .Select(type => type.GetCustomAttribute<VerbAttribute>().Name)
                         .ToArray();
 
         /// <summary>
