@@ -18,7 +18,7 @@ namespace Telerik.JustMock.Console
             Tuple.Create("COR_PROFILER_PATH", "JUSTMOCK_SINK_PROFILER_PATH"),
             });
 
-        static List<Tuple<string, string>>  coreclrVarPairs = new List<Tuple<string, string>>(new[] {
+        static List<Tuple<string, string>> coreclrVarPairs = new List<Tuple<string, string>>(new[] {
             Tuple.Create("CORECLR_PROFILER_PATH_64", "JUSTMOCK_SINK_PROFILER_PATH_64"),
             Tuple.Create("CORECLR_PROFILER_PATH_32", "JUSTMOCK_SINK_PROFILER_PATH_32"),
             Tuple.Create("CORECLR_PROFILER_PATH", "JUSTMOCK_SINK_PROFILER_PATH"),

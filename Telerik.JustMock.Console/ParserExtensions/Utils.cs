@@ -29,7 +29,7 @@ namespace Telerik.JustMock.Console.ParserExtensions
         /// </summary>
         internal static bool ValidateCustomRules(string[] args)
         {
-            //This method calls the validate method of all rules in CustomRulesFactory. A new custom rule should be added to the .GetCustomRules() call in a seperate line.
+            //This method calls the validate method of all rules in CustomRulesFactory. A new custom rule should be added to the .GetCustomRules() call in a separate line.
             foreach (var customRule in CustomRulesFactory.GetCustomRules())
             {
                 if(!customRule.Validate(args))
